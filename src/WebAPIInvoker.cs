@@ -39,16 +39,16 @@ namespace dk.talrenix.NS.WebAPI.WebAPIInvoker
                 request.Timeout = TextToInt(timeOut);
                 request.UserAgent = uA;
 
-                if (rHeaders != "")
+                if (!string.IsNullOrEmpty(rHeaders))
                 {
-                    var heads = rHeaders.Split(';');
+                    var heads = rHeaders.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string h in heads)
                     {
                         request.Headers.Add(h);
                     }
                 }
 
-                if (rBody != "")
+                if (!string.IsNullOrEmpty(rBody))
                 {
                     request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(rBody);
                     StreamWriter outStream = new StreamWriter(request.GetRequestStream());
