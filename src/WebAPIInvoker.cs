@@ -32,7 +32,7 @@ namespace dk.talrenix.NS.WebAPI.WebAPIInvoker
 
             try
             {
-                HttpWebRequest request = (HttpWebRequest)(WebRequest.CreateHttp(endpoint));
+                HttpWebRequest request = WebRequest.CreateHttp(endpoint);
                 request.Method = method;
                 request.UseDefaultCredentials = useCred;
                 request.ContentType = contentType;
@@ -56,7 +56,7 @@ namespace dk.talrenix.NS.WebAPI.WebAPIInvoker
                     outStream.Close();
                 }
 
-                HttpWebResponse response = (HttpWebResponse)(request.GetResponse());
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader inStream = new StreamReader(response.GetResponseStream());
                 string responseBody = inStream.ReadToEnd();
                 inStream.Close();
